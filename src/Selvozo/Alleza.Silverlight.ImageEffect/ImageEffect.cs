@@ -63,7 +63,9 @@ namespace Alleza.Silverlight.ImageEffect
         }
         public void SetSource(WriteableBitmap bitmap)
         {
-            
+            sourceBitmap = bitmap;
+            width = bitmap.PixelWidth;
+            height = bitmap.PixelHeight;
         }
         int GetPixel(int i, int j)
         {
