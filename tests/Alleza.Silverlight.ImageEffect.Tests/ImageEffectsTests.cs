@@ -183,9 +183,17 @@ namespace Alleza.Silverlight.ImageEffect.Tests
                 Assert.Equal(Grey(255), At(normal, p.Item1, p.Item2));
                 Assert.Equal(Grey(153), At(soft, p.Item1, p.Item2));
             }
-            // The loops stop at the region's first row and column: that block is left as it was.
-            Assert.Equal(Grey(0), At(normal, 1, 0));
-            Assert.Equal(Grey(0), At(soft, 1, 0));
+            // The blocks cut by the region's edges are filled too, and none reaches past it.
+            Assert.Equal(Grey(255), At(normal, 1, 0));
+            Assert.Equal(Grey(153), At(soft, 1, 0));
+            Assert.Equal(Grey(0), At(normal, 1, 23));
+            Assert.Equal(Grey(76), At(soft, 1, 23));
+            var wide = Choose(Picture(checkerboard));
+            int[] before = (int[])wide.GetSource().Pixels.Clone();
+            wide.Mosaic(0, 2);
+            wide.Mosaic(0, 3);
+            Assert.All(Enumerable.Range(0, W * H).Where(p => p % W - X is < 0 or >= 32 || p / W - Y is < 0 or >= 24),
+                p => Assert.Equal(before[p], wide.GetSource().Pixels[p]));
         }
 
         [Fact]

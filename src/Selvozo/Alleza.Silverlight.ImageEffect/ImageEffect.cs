@@ -532,8 +532,8 @@ namespace Alleza.Silverlight.ImageEffect
                     Matrix[i * size + j] = 1;
                 }
             Matrix[((size - 1) / 2) * size + (size - 1) / 2] = 2;
-            for (int y = 0; y < nwidth; y += size)
-                for (int x = 0; x < nheight; x += size)
+            for (int y = 0; y - nVal < nwidth; y += size)
+                for (int x = 0; x - nVal < nheight; x += size)
                 {
                     if (nType == 0)
                     {
@@ -543,8 +543,8 @@ namespace Alleza.Silverlight.ImageEffect
                     {
                         color = GetColor(y, x, Matrix, size);
                     }
-                    for (int i = y - nVal; i <= y + nVal && i < width && i > 0; i++)
-                        for (int j = x - nVal; j <= x + nVal && j < height && j > 0; j++)
+                    for (int i = Math.Max(y - nVal, 0); i <= y + nVal && i < nwidth; i++)
+                        for (int j = Math.Max(x - nVal, 0); j <= x + nVal && j < nheight; j++)
                             SetPixel(i, j, color);
                 }
         }
