@@ -153,9 +153,9 @@ namespace Alleza.Silverlight.ImageEffect
                     int b = rgb & 0xff; rgb >>= 8;
                     int g = rgb & 0xff; rgb >>= 8;
                     int r = rgb & 0xff; rgb >>= 8;
-                    blue += coef * r;
+                    red += coef * r;
                     green += coef * g;
-                    red += coef * b;
+                    blue += coef * b;
                 }
             }
             if (size != 0)
@@ -170,7 +170,7 @@ namespace Alleza.Silverlight.ImageEffect
             if (green > 255) green = 255;
             if (red < 0) red = 0;
             if (red > 255) red = 255;
-            rgb = red | (green << 8) | (blue << 16) | unchecked((int)0xFF000000);
+            rgb = blue | (green << 8) | (red << 16) | unchecked((int)0xFF000000);
             return rgb;
         }
         int GetDelta(int x, int y, int nSize)
@@ -253,9 +253,9 @@ namespace Alleza.Silverlight.ImageEffect
                             int blue = color & 0xff; color >>= 8;
                             int green = color & 0xff; color >>= 8;
                             int red = color & 0xff; color >>= 8;
-                            aver_b += red;
+                            aver_r += red;
                             aver_y += green;
-                            aver_r += blue;
+                            aver_b += blue;
                         }
                     aver_b /= size;
                     aver_y /= size;
@@ -270,13 +270,13 @@ namespace Alleza.Silverlight.ImageEffect
                             int blue = color & 0xff; color >>= 8;
                             int green = color & 0xff; color >>= 8;
                             int red = color & 0xff; color >>= 8;
-                            rt[m] = (int)(red - aver_b);
+                            rt[m] = (int)(red - aver_r);
                             if (rt[m] < 0) rt[m] = -rt[m];
 
                             yt[m] = (int)(green - aver_y);
                             if (yt[m] < 0) yt[m] = -yt[m];
 
-                            bt[m] = (int)(blue - aver_r);
+                            bt[m] = (int)(blue - aver_b);
                             if (bt[m] < 0) bt[m] = -bt[m];
                             size1 += rt[m];
                             size2 += yt[m];
@@ -285,31 +285,31 @@ namespace Alleza.Silverlight.ImageEffect
                     }
                     //filter
                     color = GetPixel(x, y1);
-                    int red0 = color & 0xff; color >>= 8;
-                    int green0 = color & 0xff; color >>= 8;
                     int blue0 = color & 0xff; color >>= 8;
+                    int green0 = color & 0xff; color >>= 8;
+                    int red0 = color & 0xff; color >>= 8;
 
-                    double red_caise = (int)(blue0 - aver_b);
+                    double red_caise = (int)(red0 - aver_r);
                     if (red_caise < 0) red_caise = -red_caise;
                     double green_caise = (int)(green0 - aver_y);
                     if (green_caise < 0) green_caise = -green_caise;
-                    double blue_caise = (int)(red0 - aver_r);
+                    double blue_caise = (int)(blue0 - aver_b);
                     if (blue_caise < 0) blue_caise = -blue_caise;
                     double red_xishu = red_caise / size1;
                     double green_xishu = green_caise / size2;
                     double blue_xishu = blue_caise / size3;
                     if (red_xishu > 1.5 / size)
-                        r = (int)aver_b;
+                        r = (int)aver_r;
                     else
-                        r = blue0;
+                        r = red0;
                     if (green_xishu > 1.5 / size)
                         g = (int)aver_y;
                     else
                         g = green0;
                     if (blue_xishu > 1.5 / size)
-                        b = (int)aver_r;
+                        b = (int)aver_b;
                     else
-                        b = red0;
+                        b = blue0;
                     m = color;
                     color = b | (g << 8) | (r << 16) | (m << 24);
                     SetPixel(x, y1, color);
@@ -337,12 +337,12 @@ namespace Alleza.Silverlight.ImageEffect
                             for (i = x - nVal; i <= x + nVal; i++)
                             {
                                 color = GetPixel2(i, j);
-                                int red = color & 0xff; color >>= 8;
-                                int green = color & 0xff; color >>= 8;
                                 int blue = color & 0xff; color >>= 8;
-                                r += blue;
+                                int green = color & 0xff; color >>= 8;
+                                int red = color & 0xff; color >>= 8;
+                                r += red;
                                 y += green;
-                                b += red;
+                                b += blue;
                             }
                         }
                         int m = color;
@@ -353,19 +353,19 @@ namespace Alleza.Silverlight.ImageEffect
                         for (i = x - nVal; i <= x + nVal; i++)
                         {
                             color = GetPixel2(i, y1 + nVal);
-                            int red = color & 0xff; color >>= 8;
-                            int green = color & 0xff; color >>= 8;
                             int blue = color & 0xff; color >>= 8;
-                            r += blue;
+                            int green = color & 0xff; color >>= 8;
+                            int red = color & 0xff; color >>= 8;
+                            r += red;
                             y += green;
-                            b += red;
+                            b += blue;
                             color = GetPixel2(i, y1 - nVal - 1);
-                            red = color & 0xff; color >>= 8;
-                            green = color & 0xff; color >>= 8;
                             blue = color & 0xff; color >>= 8;
-                            r -= blue;
+                            green = color & 0xff; color >>= 8;
+                            red = color & 0xff; color >>= 8;
+                            r -= red;
                             y -= green;
-                            b -= red;
+                            b -= blue;
                         }
                         int m = color;
                         color = b / size | (y / size << 8) | (r / size << 16) | (m << 24);
@@ -444,15 +444,15 @@ namespace Alleza.Silverlight.ImageEffect
                 {
                     color = GetPixel(x, y);
                     int color1 = GetPixel(x + dirx, y + diry);
-                    rll = color & 0xff; color >>= 8;
-                    gll = color & 0xff; color >>= 8;
                     bll = color & 0xff; color >>= 8;
-                    int r1 = color1 & 0xff; color1 >>= 8;
-                    int g1 = color1 & 0xff; color1 >>= 8;
+                    gll = color & 0xff; color >>= 8;
+                    rll = color & 0xff; color >>= 8;
                     int b1 = color1 & 0xff; color1 >>= 8;
-                    r = (255 - b1 + bll) / 2;
+                    int g1 = color1 & 0xff; color1 >>= 8;
+                    int r1 = color1 & 0xff; color1 >>= 8;
+                    r = (255 - r1 + rll) / 2;
                     g = (255 - g1 + gll) / 2;
-                    b = (255 - r1 + rll) / 2;
+                    b = (255 - b1 + bll) / 2;
                     int m = color;
                     color = b | (g << 8) | (r << 16) | (m << 24);
                     SetPixel(x, y, color);
