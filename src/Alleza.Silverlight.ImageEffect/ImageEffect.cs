@@ -176,7 +176,7 @@ namespace Alleza.Silverlight.ImageEffect
         int GetDelta(int x, int y, int nSize)
         {
             int i, j, d;
-            int rl = 0xff, sl = 0, gl = 0xff, yl = 0, bl = 0xff, ll = 0;
+            int rmin = 0xff, rmax = 0, gmin = 0xff, gmax = 0, bmin = 0xff, bmax = 0;
             for (i = x - nSize; i <= x + nSize; i++)
             {
                 for (j = y - nSize; j <= y + nSize; j++)
@@ -186,25 +186,25 @@ namespace Alleza.Silverlight.ImageEffect
                     b = c & 0xff; c >>= 8;
                     g = c & 0xff; c >>= 8;
                     r = c & 0xff; c >>= 8;
-                    if (r < rl)
-                        rl = r;
-                    if (r > sl)
-                        sl = r;
-                    if (g < gl)
-                        gl = g;
-                    if (g > yl)
-                        yl = g;
-                    if (b < bl)
-                        bl = b;
-                    if (b > ll)
-                        ll = b;
+                    if (r < rmin)
+                        rmin = r;
+                    if (r > rmax)
+                        rmax = r;
+                    if (g < gmin)
+                        gmin = g;
+                    if (g > gmax)
+                        gmax = g;
+                    if (b < bmin)
+                        bmin = b;
+                    if (b > bmax)
+                        bmax = b;
                 }
             }
-            d = Math.Min(sl - rl, yl - gl);
-            d = Math.Min(ll - bl, d);
+            d = Math.Min(rmax - rmin, gmax - gmin);
+            d = Math.Min(bmax - bmin, d);
             return d;
         }
-        void QuickSort(ref int[] p, int nSize)
+        void Sort(ref int[] p, int nSize)
         {
             bool flag;
             do
@@ -380,7 +380,7 @@ namespace Alleza.Silverlight.ImageEffect
             if (nVal <= 0)
                 return;
             double factor = (2 * nVal + 1) / 32767.0;
-            int nx, ny, start;
+            int nx, ny, color;
             Random rd = new Random();
             for (int x = 0; x < nwidth; x++)
             {
@@ -388,8 +388,8 @@ namespace Alleza.Silverlight.ImageEffect
                 {
                     nx = (int)(rd.Next(0, 32767) * factor);
                     ny = (int)(rd.Next(0, 32767) * factor);
-                    start = GetPixel(x - nVal + nx, y - nVal + ny);
-                    SetPixel(x, y, start);
+                    color = GetPixel(x - nVal + nx, y - nVal + ny);
+                    SetPixel(x, y, color);
                 }
             }
         }
@@ -532,19 +532,19 @@ namespace Alleza.Silverlight.ImageEffect
                     Matrix[i * size + j] = 1;
                 }
             Matrix[((size - 1) / 2) * size + (size - 1) / 2] = 2;
-            for (int y = 0; y - nVal < nwidth; y += size)
-                for (int x = 0; x - nVal < nheight; x += size)
+            for (int x = 0; x - nVal < nwidth; x += size)
+                for (int y = 0; y - nVal < nheight; y += size)
                 {
                     if (nType == 0)
                     {
-                        color = GetPixel(y, x);
+                        color = GetPixel(x, y);
                     }
                     else
                     {
-                        color = GetColor(y, x, Matrix, size);
+                        color = GetColor(x, y, Matrix, size);
                     }
-                    for (int i = Math.Max(y - nVal, 0); i <= y + nVal && i < nwidth; i++)
-                        for (int j = Math.Max(x - nVal, 0); j <= x + nVal && j < nheight; j++)
+                    for (int i = Math.Max(x - nVal, 0); i <= x + nVal && i < nwidth; i++)
+                        for (int j = Math.Max(y - nVal, 0); j <= y + nVal && j < nheight; j++)
                             SetPixel(i, j, color);
                 }
         }
@@ -705,9 +705,9 @@ namespace Alleza.Silverlight.ImageEffect
                     memcpy(crt, ref r, cnt);
                     memcpy(cgt, ref g, cnt);
                     memcpy(cbt, ref b, cnt);
-                    QuickSort(ref r, size2);
-                    QuickSort(ref g, size2);
-                    QuickSort(ref b, size2);
+                    Sort(ref r, size2);
+                    Sort(ref g, size2);
+                    Sort(ref b, size2);
                     int m = color;
                     color = b[mid] | (g[mid] << 8) | (r[mid] << 16) | (m << 24);
                     SetPixel(j, k, color);
@@ -802,7 +802,7 @@ namespace Alleza.Silverlight.ImageEffect
                 return;
 
             int[] rs = new int[256];
-            int[] ls = new int[256];
+            int[] gs = new int[256];
             int[] bs = new int[256];
             int m,k;
             int size = (R + G + B) / 3;
@@ -815,7 +815,7 @@ namespace Alleza.Silverlight.ImageEffect
                 {
                     factor2 = factor * m;
                     rs[m] = (int)(R * factor2);
-                    ls[m] = (int)(G * factor2);
+                    gs[m] = (int)(G * factor2);
                     bs[m] = (int)(B * factor2);
                 }
             }
@@ -826,7 +826,7 @@ namespace Alleza.Silverlight.ImageEffect
                 {
                     factor2 = factor * (m - size);
                     rs[m] = (int)(R * (1 - factor2) + 255 * factor2);
-                    ls[m] = (int)(G * (1 - factor2) + 255 * factor2);
+                    gs[m] = (int)(G * (1 - factor2) + 255 * factor2);
                     bs[m] = (int)(B * (1 - factor2) + 255 * factor2);
                 }
             }
@@ -840,7 +840,7 @@ namespace Alleza.Silverlight.ImageEffect
                     g = (int)((color << 16) >> 24);
                     b = (int)((color << 24) >> 24);
                     k = (int)(r + g + b) / 3;
-                    color = (uint)((rs[k] << 16) + (ls[k] << 8) + bs[k] + 0xff000000);
+                    color = (uint)((rs[k] << 16) + (gs[k] << 8) + bs[k] + 0xff000000);
                     SetPixel(j, i, (int)color);
                 }
         }
