@@ -468,7 +468,7 @@ namespace Alleza.Silverlight.ImageEffect
             int Y0 = Y1 + nheight / 2;
             double factor;
             int r, g, b;
-            int rr, gg, bb;
+            int color, grey;
             int i;
             int width = this.width;
             int height = this.height;
@@ -479,23 +479,23 @@ namespace Alleza.Silverlight.ImageEffect
                 {
                     i = (int)Math.Sqrt((X0 - x) * (X0 - x) + (Y0 - y) * (Y0 - y));
                     if (i < R1) continue;
-                    rr = sourceBitmap.Pixels[y * width + x];
-                    b = rr & 0xff; rr >>= 8;
-                    gg = rr & 0xff; rr >>= 8;
-                    r = rr & 0xff; rr >>= 8;
-                    int m = rr;
-                    bb = (int)(0.2125 * r + 0.7154 * gg + 0.0721 * b);
+                    color = sourceBitmap.Pixels[y * width + x];
+                    b = color & 0xff; color >>= 8;
+                    g = color & 0xff; color >>= 8;
+                    r = color & 0xff; color >>= 8;
+                    int m = color;
+                    grey = (int)(0.2125 * r + 0.7154 * g + 0.0721 * b);
                     if (i >= R1 && i < (R1 + R2) / 2)
                     {
                         factor = R2_1 * (i - R1);
-                        r = (int)((bb - r) * factor + r);
-                        gg = (int)((bb - gg) * factor + gg);
-                        b = (int)((bb - b) * factor + b);
-                        rr = b | (gg << 8) | (r << 16) | (m << 24);
+                        r = (int)((grey - r) * factor + r);
+                        g = (int)((grey - g) * factor + g);
+                        b = (int)((grey - b) * factor + b);
+                        color = b | (g << 8) | (r << 16) | (m << 24);
                     }
                     else
-                        rr = bb | (bb << 8) | (bb << 16) | (m << 24);
-                    SetPixel(x - X1, y - Y1, rr);
+                        color = grey | (grey << 8) | (grey << 16) | (m << 24);
+                    SetPixel(x - X1, y - Y1, color);
                 }
             }
         }
