@@ -470,8 +470,6 @@ namespace Alleza.Silverlight.ImageEffect
             int r, g, b;
             int color, grey;
             int i;
-            int width = this.width;
-            int height = this.height;
             double R2_1 = R2 == 0 ? 0 : 1.0 / R2;
             for (int x = 0; x < width; x++)
             {
@@ -839,7 +837,7 @@ namespace Alleza.Silverlight.ImageEffect
                     r = (int)((color << 8) >> 24);
                     g = (int)((color << 16) >> 24);
                     b = (int)((color << 24) >> 24);
-                    k = (int)(r + g + b) / 3;
+                    k = (r + g + b) / 3;
                     color = (uint)((rs[k] << 16) + (gs[k] << 8) + bs[k] + 0xff000000);
                     SetPixel(j, i, (int)color);
                 }
@@ -870,13 +868,13 @@ namespace Alleza.Silverlight.ImageEffect
                 for (int j = 0; j < nwidth; j++)
                 {
                     color = (uint)GetPixel(j, i);
-                    r = (uint)((color << 8) >> 24);
-                    g = (uint)((color << 16) >> 24);
-                    b = (uint)((color << 24) >> 24);
+                    r = (color << 8) >> 24;
+                    g = (color << 16) >> 24;
+                    b = (color << 24) >> 24;
                     r = 255 - r;
                     g = 255 - g;
                     b = 255 - b;
-                    color = ((uint)(r << 16) + (uint)(g << 8) + (uint)b + 0xff000000);
+                    color = (r << 16) + (g << 8) + b + 0xff000000;
                     SetPixel(j, i, (int)color);
                 }
         }
